@@ -1,0 +1,62 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using EventLogger.Net;
+
+namespace SsPromoter
+{
+    class SsCmd
+    {
+        /// <summary>
+        /// SsCmd.exe is expected beside this executable, not on the PATH.
+        /// </summary>
+        readonly private string exePath = System.AppDomain.CurrentDomain.BaseDirectory + "SsCmd.exe";
+
+        public SsCmd()
+        {
+            if(!File.Exists(exePath))
+            {
+                // Thrown so Main can exit with code 6 before any command is run.
+                throw new FileNotFoundException();
+            }
+        }
+
+        public int IsEnabled()
+        {
+            return RunSsCmdNoWindow("IsEnabled");
+        }
+
+        public int EnableWithPreset()
+        {
+            return RunSsCmdNoWindow("EnableWithPreset");
+        }
+
+        public int IsLastWakeManual()
+        {
+            return RunSsCmdNoWindow("IsLastWakeManual");
+        }
+
+        public int HasEnabledByAuto()
+        {
+            return RunSsCmdNoWindow("HasEnabledByAuto");
+        }
+
+        /// <summary>
+        /// Runs SsCmd.exe with one verb and returns its exit code, which carries the answer; this
+        /// blocks until the process ends with no timeout.
+        /// </summary>
+        public int RunSsCmdNoWindow(string arg)
+        {
+            Process p = new Process();
+            p.StartInfo.FileName = exePath;
+            p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            p.StartInfo.Arguments = arg;
+            p.Start();
+            p.WaitForExit();
+
+            EtwLogger.WriteLog(EtwLogger.Level.Informational, "SsCmd {0} returned: {1}", arg, p.ExitCode);
+
+            return p.ExitCode;
+        }
+    }
+}
