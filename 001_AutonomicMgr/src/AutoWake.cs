@@ -132,7 +132,7 @@ namespace AutonomicMgr
                 // The contract is built from the runtime type, so the root element name depends on
                 // the collection type passed in.
                 new DataContractSerializer(autoWakes.GetType()).WriteObject(w, autoWakes);
-                Logging.Write(EtwLogger.Level.Info, "Saved Auto Wake XML.");
+                Logging.Write(EtwLogger.Level.Informational, "Saved Auto Wake XML.");
             }
         }
 

@@ -15,8 +15,8 @@ namespace AutonomicMgr
         // Dependency on Windows 10 features.
         private static readonly string sleepStudyDirPath = Environment.ExpandEnvironmentVariables(@"%SystemRoot%\Sysnative\SleepStudy");
         /// <summary>
-        /// Sysnative only resolves inside a 32-bit process on 64-bit Windows, which is why the
-        /// constructor rejects 64-bit processes.
+        /// On Windows, Sysnative only resolves inside a 32-bit process on 64-bit Windows, which is
+        /// why the constructor rejects 64-bit processes there.
         /// </summary>
         private static readonly string tracerptPath = Environment.ExpandEnvironmentVariables(@"%SystemRoot%\Sysnative\tracerpt.exe");
 
@@ -29,8 +29,9 @@ namespace AutonomicMgr
         /// <param name="etlToExamine">An etl path to acquire Away Intervals. SleepStudy dir will be searched if not privided.</param>
         public EtlConverter(string etlToExamine = null)
         {
-            // A 64-bit process would not see the Sysnative alias, so the paths above would fail.
-            if (Environment.Is64BitProcess)
+            // A 64-bit process on Windows would not see the Sysnative alias, so the paths above
+            // would fail.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.Is64BitProcess)
             {
                 throw new Exception("Please build this as a 32bit app.");
             }

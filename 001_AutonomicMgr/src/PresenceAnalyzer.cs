@@ -82,6 +82,15 @@ namespace AutonomicMgr
         }
 
         /// <summary>
+        /// Extracts PresenceInfo from ETL converted XML into the program's data folder.
+        /// </summary>
+        /// <returns>The newly generated XML filename for PresenceInfo.</returns>
+        public string ExtractToShortXml()
+        {
+            return ExtractToShortXml(Constants.MyProgramDataFolder);
+        }
+
+        /// <summary>
         /// Extracts PresenceInfo from ETL converted XML.
         /// </summary>
         /// <param name="outputDir">A directory for the new short XML.</param>

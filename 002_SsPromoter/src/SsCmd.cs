@@ -54,9 +54,11 @@ namespace SsPromoter
             p.Start();
             p.WaitForExit();
 
-            EtwLogger.WriteLog(EtwLogger.Level.Informational, "SsCmd {0} returned: {1}", arg, p.ExitCode);
+            // Off Windows an exit code is one byte, so -2 arrives as 254 and is read back signed.
+            int exitCode = Environment.OSVersion.Platform == PlatformID.Win32NT ? p.ExitCode : (sbyte)p.ExitCode;
+            EtwLogger.WriteLog(EtwLogger.Level.Informational, "SsCmd {0} returned: {1}", arg, exitCode);
 
-            return p.ExitCode;
+            return exitCode;
         }
     }
 }
