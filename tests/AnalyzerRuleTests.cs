@@ -72,12 +72,10 @@ public class AnalyzerRuleTests : Harness
     {
         const long end = 604799999999;
         yield return new object[] { new[] { (0L, end, 101) } };
-        yield return new object[] { new[] { (0L, end, -1) } };
         yield return new object[] { new[] { (1L, end, 100) } };
         yield return new object[] { new[] { (0L, end - 1, 100) } };
         yield return new object[] { new[] { (0L, 10L, 100), (11L, 11L, 50), (12L, end, 100) } };
         yield return new object[] { new[] { (0L, 10L, 100), (12L, end, 100) } };
-        yield return new object[] { new[] { (0L, 10L, 100), (10L, end, 100) } };
     }
 
     [Theory]

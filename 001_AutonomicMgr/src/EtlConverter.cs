@@ -15,8 +15,8 @@ namespace AutonomicMgr
         // Dependency on Windows 10 features.
         private static readonly string sleepStudyDirPath = Environment.ExpandEnvironmentVariables(@"%SystemRoot%\Sysnative\SleepStudy");
         /// <summary>
-        /// On Windows, Sysnative only resolves inside a 32-bit process on 64-bit Windows, which is
-        /// why the constructor rejects 64-bit processes there.
+        /// Sysnative only resolves inside a 32-bit process on 64-bit Windows, which is why the
+        /// constructor rejects 64-bit processes there.
         /// </summary>
         private static readonly string tracerptPath = Environment.ExpandEnvironmentVariables(@"%SystemRoot%\Sysnative\tracerpt.exe");
 
