@@ -75,13 +75,14 @@ namespace System.Diagnostics.Eventing.Reader
         internal EventRecord(XElement record)
         {
             this.record = record;
+            SystemTime = EventLogReader.ToUtc((string)SystemElement.Element(Ns + "TimeCreated").Attribute("SystemTime"));
         }
 
         private XElement SystemElement => record.Element(Ns + "System");
         private IEnumerable<XElement> Data => record.Element(Ns + "EventData")?.Elements(Ns + "Data") ?? Enumerable.Empty<XElement>();
 
         internal string ProviderName => (string)SystemElement.Element(Ns + "Provider")?.Attribute("Name");
-        internal DateTime SystemTime => EventLogReader.ToUtc((string)SystemElement.Element(Ns + "TimeCreated").Attribute("SystemTime"));
+        internal DateTime SystemTime { get; }
 
         internal bool HasData(string name, string value)
         {

@@ -26,7 +26,7 @@ public abstract class Harness : IDisposable
     public static readonly string WindowsApps = Path.Combine(Root, "Program Files/WindowsApps");
     public static readonly string[] RegistryKeys = { AutonomicMgr.Constants.AutonomicRegKey, @"SOFTWARE\SsCmd", TimeZoneKey };
     public const string TimeZoneKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Time Zones\Tokyo Standard Time";
-    public const string Ns = "http://schemas.microsoft.com/win/2004/08/events/event";
+    public static readonly string Ns = AutonomicMgr.Constants.XmlNs.NamespaceName;
     public static readonly string AutoWakeMessage = AutonomicMgr.SsEventReporter.SsAutoWakeEventStr;
 
     protected Harness()
