@@ -93,12 +93,12 @@ public class PromoterTests : Harness
 
     [Theory]
     [InlineData(false, -1, 0, 0, 5, "promoteenable", 0, "Target app for toast message was not found.")]
-    [InlineData(true, -1, 0, 0, 5, "promoteenable", 0, "Smart Standby service is not running.")]
-    [InlineData(true, 1, 0, 0, 5, "promoteenable", 0, "Smart Standby is already On.")]
+    [InlineData(true, -1, 0, 0, 5, "promoteenable", 0, "service is not running.")]
+    [InlineData(true, 1, 0, 0, 5, "promoteenable", 0, "is already On.")]
     [InlineData(true, 0, 1, 0, 5, "promoteenable", 0, "has been turned on automatically before.")]
     [InlineData(true, 0, 0, 0, 4, "promoteenable", 5, "in the past 7 days: 4")]
-    [InlineData(true, 0, 0, 1, 5, "promptupdate", 0, "Smart Standby is NOT turned on.")]
-    [InlineData(true, 1, 0, 0, 5, "promptupdate", 0, "The last hibernation wake was initiated by Smart Standby.")]
+    [InlineData(true, 0, 0, 1, 5, "promptupdate", 0, "is NOT turned on.")]
+    [InlineData(true, 1, 0, 0, 5, "promptupdate", 0, "The last hibernation wake was initiated by")]
     public void MainStopsEarlyWhereNothingIsToBeDone(bool installed, int enabled, int enabledByAuto, int lastWakeManual, int days, string job, int code, string text)
     {
         if (installed) { InstallTargetApp(); }

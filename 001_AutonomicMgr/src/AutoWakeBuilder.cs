@@ -10,7 +10,7 @@ namespace AutonomicMgr
     internal static class AutoWakeBuilder
     {
         /// <summary>
-        /// The times of the wake-ups that Smart Standby initiated, oldest first, in local time.
+        /// The times of the wake-ups that the feature initiated, oldest first, in local time.
         /// </summary>
         public static IEnumerable<DateTimeOffset> GetAutoWakeEventTimes()
         {
