@@ -24,7 +24,8 @@ public abstract class Harness : IDisposable
     public static readonly string Logs = Path.Combine(Root, "Windows/System32/winevt/Logs");
     public static readonly string SystemLog = Path.Combine(Root, "EventLog/System");
     public static readonly string WindowsApps = Path.Combine(Root, "Program Files/WindowsApps");
-    public static readonly string[] RegistryKeys = { AutonomicMgr.Constants.AutonomicRegKey, @"SOFTWARE\SsCmd", TimeZoneKey };
+    public static readonly string[] RegistryKeys = { AutonomicMgr.Constants.AutonomicRegKey, SsCmdKey, TimeZoneKey };
+    public const string SsCmdKey = @"SOFTWARE\SsCmd";
     public const string TimeZoneKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Time Zones\Tokyo Standard Time";
     public static readonly string Ns = AutonomicMgr.Constants.XmlNs.NamespaceName;
     public static readonly string AutoWakeMessage = AutonomicMgr.SsEventReporter.SsAutoWakeEventStr;

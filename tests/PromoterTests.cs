@@ -27,7 +27,7 @@ public class PromoterTests : Harness
     /// </summary>
     static void Service(int enabled = 0, int enabledByAuto = 0, int lastWakeManual = 0)
     {
-        using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\SsCmd"))
+        using (var key = Registry.LocalMachine.CreateSubKey(SsCmdKey))
         {
             key.SetValue("Enabled", enabled);
             key.SetValue("EnabledByAuto", enabledByAuto);
@@ -73,7 +73,7 @@ public class PromoterTests : Harness
         var run = Run(Promoter, "promoteenable");
         Assert.Equal(0, run.Code);
         Assert.Contains($"Message {Constants._ToastMessageEnableGuid} queued for {Constants.VantagePfn}.", run.Output);
-        using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\SsCmd"))
+        using (var key = Registry.LocalMachine.OpenSubKey(SsCmdKey))
         {
             Assert.Equal(1, key.GetValue("Enabled"));
             Assert.Equal(1, key.GetValue("EnabledByAuto"));
