@@ -46,7 +46,8 @@ namespace AutonomicMgr
             var autoWakeTimes = AutoWakeBuilder.GetAutoWakeEventTimes();
 
             // Reads pre-saved list of AutoWakes. Remove those older than the retention period.
-            var prevAutoWakes = ReadFromXml().Where(a => a.EventTime.LocalDateTime > DateTime.Now.AddDays(-1 * Constants.DataRetentionDays)).ToList();
+            // A history that exists but cannot be read throws here, so it is not overwritten below.
+            var prevAutoWakes = ReadFromXml(true).Where(a => a.EventTime.LocalDateTime > DateTime.Now.AddDays(-1 * Constants.DataRetentionDays)).ToList();
 
             // The earliest unconfirmed AutoWake date.
             var latestAutoWakeDate = prevAutoWakes.Any(p => !p.HasConfirmed) ?
@@ -95,9 +96,9 @@ namespace AutonomicMgr
 
         /// <summary>
         /// Any failure, including a missing file on first run, yields an empty sequence instead of
-        /// throwing.
+        /// throwing, unless throwIfUnreadable is set and the file exists.
         /// </summary>
-        public static IEnumerable<AutoWake> ReadFromXml()
+        public static IEnumerable<AutoWake> ReadFromXml(bool throwIfUnreadable = false)
         {
             try
             {
@@ -108,7 +109,7 @@ namespace AutonomicMgr
                     return new DataContractSerializer(typeof(AutoWake[])).ReadObject(r) as AutoWake[];
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!throwIfUnreadable || !File.Exists(xmlPath))
             {
                 Logging.Write(EtwLogger.Level.Warning, "Exception occurred in reading AutoWakes.xml: {0}", e.Message);
                 return Enumerable.Empty<AutoWake>();

@@ -92,29 +92,30 @@ namespace AutonomicMgr
             // Temp xml file name
             var tempXmlFile = string.Format(@"{0}\{1}.xml", targetDir.FullName, Path.GetFileNameWithoutExtension(targetEtl.Name));
 
-            var p = Process.Start(new ProcessStartInfo
+            using (var p = Process.Start(new ProcessStartInfo
             {
                 FileName = tracerptPath,
                 Arguments = string.Format("\"{0}\" -o \"{1}\" -y", targetEtl.FullName.Replace("Sysnative", "System32"), tempXmlFile.Replace("Sysnative", "System32")),
                 WindowStyle = ProcessWindowStyle.Hidden,
                 UseShellExecute = false
-            });
-
-            if (p == null)
+            }))
             {
-                // System error?
-                throw new Exception("Could not launch tracerpt.");
+                if (p == null)
+                {
+                    // System error?
+                    throw new Exception("Could not launch tracerpt.");
+                }
+
+                // Blocks until conversion finishes; there is no timeout.
+                p.WaitForExit();
+
+                if (p.ExitCode != 0)
+                {
+                    throw new Exception($"tracerpt returned an error: {p.ExitCode}");
+                }
+
+                return tempXmlFile;
             }
-
-            // Blocks until conversion finishes; there is no timeout.
-            p.WaitForExit();
-
-            if (p.ExitCode != 0)
-            {
-                throw new Exception($"tracerpt returned an error: {p.ExitCode}");
-            }
-
-            return tempXmlFile;
         }
 
         public static IEnumerable<FileInfo> EnumerateEtlsPerDate()

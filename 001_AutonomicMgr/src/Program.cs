@@ -101,49 +101,60 @@ namespace AutonomicMgr
                     Logging.Write(EtwLogger.Level.Informational, "Begin daily analysis by {0}.", Environment.UserName);
 
                     bool isSufficient = false;
-                    // The analysis runs only when at least one daily trace yielded a usable
-                    // interval file.
-                    if (ExtractAllDatesEtls())
+                    try
                     {
-                        // A failure building the auto-wake file is logged only, so the analysis
-                        // carries on without it.
-                        try
+                        // The analysis runs only when at least one daily trace yielded a usable
+                        // interval file.
+                        if (ExtractAllDatesEtls())
                         {
-                            AutoWakeXml.BuildAndSave();
-                        }
-                        catch (Exception e)
-                        {
-                            Logging.Write(EtwLogger.Level.Error, "Exception occurred in creating AutoWakes.xml: {0}", e.Message);
-                        }
-
-                        PresenceAnalyzer analyzer = new PresenceAnalyzer();
-                        Logging.Write(EtwLogger.Level.Verbose, "Data source: {0}", analyzer.TargetXml.FullName);
-                        analyzer.presenceInfo.ApplyAdjustmentByAutoWake();
-                        analyzer.presenceInfo.GenerateXml();
-
-                        isSufficient = analyzer.presenceInfo.IsPresenceDataSufficient;
-                        Logging.Write(EtwLogger.Level.Informational, "Presence data is {0}sufficient.", isSufficient ? "" : "NOT ");
-
-                        if (isSufficient)
-                        {
-                            var activeHours = analyzer.PredictActiveHours();
-                            analyzer.SaveActiveHours(activeHours);
-                            string message = "Active Hours saved to registry: ";
-                            foreach (var activeHour in activeHours)
+                            // A failure building the auto-wake file is logged only, so the analysis
+                            // carries on without it.
+                            try
                             {
-                                message += String.Format($"<{activeHour}> ");
+                                AutoWakeXml.BuildAndSave();
                             }
-                            Logging.Write(EtwLogger.Level.Informational, message);
+                            catch (Exception e)
+                            {
+                                Logging.Write(EtwLogger.Level.Error, "Exception occurred in creating AutoWakes.xml: {0}", e.Message);
+                            }
 
-                            //Just in case they have never set prior to Autonomic Service available.
-                            RegistryAccess.SetValue("HibernateIdleOvertime", Constants.HibernateIdleOvertime, Microsoft.Win32.RegistryValueKind.DWord);
-                            RegistryAccess.SetValue("PromoteHibernateLength", Constants.PromoteHibernateLength, Microsoft.Win32.RegistryValueKind.DWord);
+                            PresenceAnalyzer analyzer = new PresenceAnalyzer();
+                            Logging.Write(EtwLogger.Level.Verbose, "Data source: {0}", analyzer.TargetXml.FullName);
+                            analyzer.presenceInfo.ApplyAdjustmentByAutoWake();
+                            analyzer.presenceInfo.GenerateXml();
+
+                            isSufficient = analyzer.presenceInfo.IsPresenceDataSufficient;
+                            Logging.Write(EtwLogger.Level.Informational, "Presence data is {0}sufficient.", isSufficient ? "" : "NOT ");
+
+                            if (isSufficient)
+                            {
+                                var activeHours = analyzer.PredictActiveHours();
+                                analyzer.SaveActiveHours(activeHours);
+                                string message = "Active Hours saved to registry: ";
+                                foreach (var activeHour in activeHours)
+                                {
+                                    message += String.Format($"<{activeHour}> ");
+                                }
+                                Logging.Write(EtwLogger.Level.Informational, message);
+
+                                //Just in case they have never set prior to Autonomic Service available.
+                                RegistryAccess.SetValue("HibernateIdleOvertime", Constants.HibernateIdleOvertime, Microsoft.Win32.RegistryValueKind.DWord);
+                                RegistryAccess.SetValue("PromoteHibernateLength", Constants.PromoteHibernateLength, Microsoft.Win32.RegistryValueKind.DWord);
+                            }
                         }
                     }
-
-                    // Written on every run, so a failed or insufficient run clears the flag in the
-                    // registry.
-                    RegistryAccess.SetValue("IsPresenceDataSufficient", isSufficient ? 1 : 0, Microsoft.Win32.RegistryValueKind.DWord);
+                    catch
+                    {
+                        // A run that fails after extraction clears the flag as well.
+                        isSufficient = false;
+                        throw;
+                    }
+                    finally
+                    {
+                        // Written on every run, so a failed or insufficient run clears the flag in the
+                        // registry.
+                        RegistryAccess.SetValue("IsPresenceDataSufficient", isSufficient ? 1 : 0, Microsoft.Win32.RegistryValueKind.DWord);
+                    }
                     CleanupAwayIntervalsXml(Constants.DataRetentionDays);
                 }
                 else if (0 == string.Compare(argsList[0], "printTimezoneHistory", true))
