@@ -47,18 +47,20 @@ namespace SsPromoter
         /// </summary>
         public int RunSsCmdNoWindow(string arg)
         {
-            Process p = new Process();
-            p.StartInfo.FileName = exePath;
-            p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            p.StartInfo.Arguments = arg;
-            p.Start();
-            p.WaitForExit();
+            using (Process p = new Process())
+            {
+                p.StartInfo.FileName = exePath;
+                p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                p.StartInfo.Arguments = arg;
+                p.Start();
+                p.WaitForExit();
 
-            // Off Windows an exit code is one byte, so -2 arrives as 254 and is read back signed.
-            int exitCode = Environment.OSVersion.Platform == PlatformID.Win32NT ? p.ExitCode : (sbyte)p.ExitCode;
-            EtwLogger.WriteLog(EtwLogger.Level.Informational, "SsCmd {0} returned: {1}", arg, exitCode);
+                // Off Windows an exit code is one byte, so -2 arrives as 254 and is read back signed.
+                int exitCode = Environment.OSVersion.Platform == PlatformID.Win32NT ? p.ExitCode : (sbyte)p.ExitCode;
+                EtwLogger.WriteLog(EtwLogger.Level.Informational, "SsCmd {0} returned: {1}", arg, exitCode);
 
-            return exitCode;
+                return exitCode;
+            }
         }
     }
 }
