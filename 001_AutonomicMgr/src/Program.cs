@@ -145,7 +145,7 @@ namespace AutonomicMgr
                     }
                     catch
                     {
-                        // A run that fails after extraction clears the flag as well.
+                        // A later step may throw after isSufficient was set; the run has still failed.
                         isSufficient = false;
                         throw;
                     }
