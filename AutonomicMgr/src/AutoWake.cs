@@ -50,15 +50,15 @@ namespace AutonomicMgr
             var prevAutoWakes = ReadFromXml(true).Where(a => a.EventTime.LocalDateTime > DateTime.Now.AddDays(-1 * Constants.DataRetentionDays)).ToList();
 
             // The earliest unconfirmed AutoWake date.
-            var latestAutoWakeDate = prevAutoWakes.Any(p => !p.HasConfirmed) ?
+            var earliestAutoWakeDate = prevAutoWakes.Any(p => !p.HasConfirmed) ?
                 prevAutoWakes.Where(p => !p.HasConfirmed).Min(p => p.EventTime.LocalDateTime) :
                 DateTime.Today.AddDays(-1 * Constants.PresenceInfoLifetime);
 
             // Four more days back from the old AutoWake in order to make up for past Away Intervals.
-            latestAutoWakeDate = latestAutoWakeDate.AddDays(-4);
+            earliestAutoWakeDate = earliestAutoWakeDate.AddDays(-4);
             // Only AwayIntervals files named after this date are loaded, so the window here bounds
             // how many analyzers are parsed.
-            var analyzers = GetAnalyzers(latestAutoWakeDate);
+            var analyzers = GetAnalyzers(earliestAutoWakeDate);
 
             var saveAutoWakes = new List<AutoWake>();
 
@@ -192,7 +192,7 @@ namespace AutonomicMgr
         private static IEnumerable<PresenceAnalyzer> GetAnalyzers(DateTime fromDate)
         {
             var dir = new DirectoryInfo(Constants.MyProgramDataFolder);
-            var pas = new List<PresenceAnalyzer>();
+            var analyzers = new List<PresenceAnalyzer>();
 
             // The ascending order is what makes LastOrDefault in JudgeAutoWakeAffected return the
             // newest match.
@@ -202,14 +202,14 @@ namespace AutonomicMgr
                 // skipped.
                 try
                 {
-                    pas.Add(new PresenceAnalyzer(xmlFile.FullName));
+                    analyzers.Add(new PresenceAnalyzer(xmlFile.FullName));
                 }
                 catch (Exception)
                 {
                 }
             }
 
-            return pas;
+            return analyzers;
         }
     }
 }

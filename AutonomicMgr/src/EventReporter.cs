@@ -37,29 +37,29 @@ namespace AutonomicMgr
         }
 
         /// <summary>
-        /// Find the Away Intervals occurred in target period.
+        /// Finds the events that occurred in the target period.
         /// </summary>
-        /// <returns>The list of Away Intervals in the EventRecord format.</returns>
+        /// <returns>The list of events in the EventRecord format.</returns>
         public IEnumerable<EventRecord> FindEvents()
         {
             // Each FindEvents overload consumes the reader to its end, so only one of them gives
             // results per instance.
-            var elIntervals = new List<EventRecord>();
+            var events = new List<EventRecord>();
 
             // Read until the 'EventReader' returns null.
             EventRecord eventRecord = elReader.ReadEvent();
             while (eventRecord != null)
             {
-                elIntervals.Add(eventRecord);
+                events.Add(eventRecord);
                 eventRecord = elReader.ReadEvent();
             }
 
-            return elIntervals;
+            return events;
         }
 
         public IEnumerable<EventRecord> FindEvents(string eventStr)
         {
-            var elIntervals = new List<EventRecord>();
+            var events = new List<EventRecord>();
 
             EventRecord eventRecord = elReader.ReadEvent();
             while (eventRecord != null)
@@ -68,40 +68,40 @@ namespace AutonomicMgr
                 // missing; such events never match.
                 if (eventRecord.FormatDescription()?.Contains(eventStr) == true)
                 {
-                    elIntervals.Add(eventRecord);
+                    events.Add(eventRecord);
                 }
                 eventRecord = elReader.ReadEvent();
             }
 
-            return elIntervals;
+            return events;
         }
 
         public IEnumerable<EventRecord> FindEvents(int eventId)
         {
-            var elIntervals = new List<EventRecord>();
+            var events = new List<EventRecord>();
 
             EventRecord eventRecord = elReader.ReadEvent();
             while (eventRecord != null)
             {
                 if (eventRecord.Id == eventId)
                 {
-                    elIntervals.Add(eventRecord);
+                    events.Add(eventRecord);
                 }
                 eventRecord = elReader.ReadEvent();
             }
 
-            return elIntervals;
+            return events;
         }
 
         public static IEnumerable<DateTime> GetEventsTime(IEnumerable<EventRecord> events)
         {
-            foreach (var intervalEvent in events)
+            foreach (var eventRecord in events)
             {
                 // Events without a creation time are skipped, so the output may be shorter than
                 // the input.
-                if (intervalEvent.TimeCreated != null)
+                if (eventRecord.TimeCreated != null)
                 {
-                    yield return intervalEvent.TimeCreated.Value;
+                    yield return eventRecord.TimeCreated.Value;
                 }
             }
         }

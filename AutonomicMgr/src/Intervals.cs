@@ -39,8 +39,8 @@ namespace AutonomicMgr
         {
             // This date is a Sunday, so the offsets format as weekday and time, for example
             // 1.09:00 shows as "Mon 09:00".
-            var fConv = new DateTime(2019, 6, 9, 0, 0, 0);
-            return string.Format("{0}-{1}", GetAbsStart(fConv).ToString("ddd HH:mm", CultureInfo.InvariantCulture), GetAbsEnd(fConv).ToString("ddd HH:mm", CultureInfo.InvariantCulture));
+            var sunday = new DateTime(2019, 6, 9, 0, 0, 0);
+            return string.Format("{0}-{1}", GetAbsStart(sunday).ToString("ddd HH:mm", CultureInfo.InvariantCulture), GetAbsEnd(sunday).ToString("ddd HH:mm", CultureInfo.InvariantCulture));
         }
     }
 

@@ -134,28 +134,28 @@ namespace AutonomicMgr
             var occPresenceIntervals = presenceInfo.GetOccasionals();
 
             // Frequent AH and occasional AH are grouped to each interval group.
-            var gtFreqAHs = TimeTools.GroupExtendedIntervals(freqPresenceIntervals);
-            var gtOccAHs = TimeTools.GroupExtendedIntervals(occPresenceIntervals);
+            var groupedFreqAHs = TimeTools.GroupExtendedIntervals(freqPresenceIntervals);
+            var groupedOccAHs = TimeTools.GroupExtendedIntervals(occPresenceIntervals);
 
             // Connect presence intervals which adjacent two intervals have the edge which is the edge of Week
-            var expaAHs = TimeTools.ConnectAdjacentAhs(gtFreqAHs, gtOccAHs);
+            var expandedAHs = TimeTools.ConnectAdjacentAhs(groupedFreqAHs, groupedOccAHs);
 
             // Remove gaps in AwakeHours. Sometimes there could be resume holes in occasional intervals
             // and they cannot be extended with regular expansion, since it can be a holiday or having been on
             // a business trip etc...
 
-            expaAHs = TimeTools.ExpandAhsWithMargin(expaAHs, gtOccAHs, Constants.PreActiveMarginMinutes, true);
+            expandedAHs = TimeTools.ExpandAhsWithMargin(expandedAHs, groupedOccAHs, Constants.PreActiveMarginMinutes, true);
             // Pre-margin expansion runs first, then the post margin, both bounded by the
             // occasional groups.
-            expaAHs = TimeTools.ExpandAhsWithMargin(expaAHs, gtOccAHs, Constants.PostActiveMarginMinutes, false);
+            expandedAHs = TimeTools.ExpandAhsWithMargin(expandedAHs, groupedOccAHs, Constants.PostActiveMarginMinutes, false);
 
             // Connect payload.
-            var conAHs = TimeTools.JoinAhs(expaAHs);
+            var joinedAHs = TimeTools.JoinAhs(expandedAHs);
 
             // Extract intervals when the device will be active or not in future.
-            var wkBndAHs = TimeTools.TakeCurrentWeekAhs(conAHs);
+            var weekAHs = TimeTools.TakeCurrentWeekAhs(joinedAHs);
 
-            return wkBndAHs;
+            return weekAHs;
         }
 
         /// <summary>

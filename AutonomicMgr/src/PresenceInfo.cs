@@ -191,9 +191,9 @@ namespace AutonomicMgr
                 // Each character stands for 15 minutes, 96 per day. The probe sits at the middle
                 // of the slot, 7:30 past its start, so boundaries do not cause double counting.
                 TimeSpan slotLength = TimeSpan.FromSeconds(900);
-                TimeSpan halfSlotLength = TimeSpan.FromSeconds(450);
+                TimeSpan slotMiddle = TimeSpan.FromSeconds(450);
 
-                DateTime tick = TimeTools.GetBaseTime(DateTime.Now);
+                DateTime day = TimeTools.GetBaseTime(DateTime.Now);
                 Console.WriteLine(
                     $"  Predicted user presence [*= User AWAY with confidence level {confidenceToShow}%" +
                     $"{ (confidenceToShow == 100 ? "" : string.Format($" or greater confidence")) }]\r\n" +
@@ -203,27 +203,27 @@ $@"
                 var currentIntervals = awayIntervals.Where(x => x.Confidence >= confidenceToShow);
                 for (int i = 0; i < 7; i++)
                 {
-                    string line = $"  {tick.ToString("ddd", CultureInfo.InvariantCulture)}: ";
-                    // Reusing halfSlotLength as a running offset from the start of the week, its
-                    // Days value tells which row it belongs to.
-                    while (halfSlotLength.Days == i)
+                    string line = $"  {day.ToString("ddd", CultureInfo.InvariantCulture)}: ";
+                    // slotMiddle runs on from the start of the week, so its Days value tells which
+                    // row it belongs to.
+                    while (slotMiddle.Days == i)
                     {
                         bool isAway = false;
                         foreach (AwayInterval interval in currentIntervals)
                         {
-                            if (halfSlotLength >= interval.Start &&
-                                halfSlotLength < interval.End)
+                            if (slotMiddle >= interval.Start &&
+                                slotMiddle < interval.End)
                             {
                                 isAway = true;
                             }
                         }
 
                         line += isAway ? "*" : "-";
-                        halfSlotLength += slotLength;
+                        slotMiddle += slotLength;
                     }
 
                     Console.WriteLine(line);
-                    tick = tick.AddDays(1);
+                    day = day.AddDays(1);
                 }
 
                 Console.WriteLine();
