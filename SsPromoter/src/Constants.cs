@@ -14,6 +14,6 @@ namespace SsPromoter
         /// <summary>
         /// Registry subkey path with escaped backslashes.
         /// </summary>
-        public static readonly string mykey = "Software\\Lenovo\\SmartStandby";
+        public static readonly string MyRegKey = "Software\\Lenovo\\SmartStandby";
     }
 }

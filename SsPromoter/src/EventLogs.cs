@@ -17,14 +17,14 @@ namespace SsPromoter
             if (datesToExamine < 0)
                 return 0;
 
-            using (EventLog ell = new EventLog("System"))
+            using (EventLog systemLog = new EventLog("System"))
             {
                 List<DateTime> days = new List<DateTime>(); //days when pc resumes from sleep
                 // Walks newest to oldest so the loop can stop at the first entry older than the
                 // window.
-                for (int index = ell.Entries.Count - 1; index >= 0; index--)
+                for (int index = systemLog.Entries.Count - 1; index >= 0; index--)
                 {
-                    EventLogEntry entry = ell.Entries[index];
+                    EventLogEntry entry = systemLog.Entries[index];
                     // The cutoff is midnight today minus the window, so 7 covers the seven prior
                     // days plus today.
                     if (entry.TimeGenerated < DateTime.Today.AddDays(-1 * datesToExamine))

@@ -50,14 +50,14 @@ namespace SsPromoter
             // Argument matching is exact and case-sensitive.
             if (args[0] == "promoteenable")
             {
-                int rtn = ssCmd.IsEnabled();
+                int enabled = ssCmd.IsEnabled();
                 // SsCmd returns -2 when its service is not running and 1 when the feature is on.
-                if (rtn == -2)
+                if (enabled == -2)
                 {
                     EtwLogger.WriteLog(EtwLogger.Level.Informational, "Smart Standby service is not running.");
                     return 0;
                 }
-                else if (rtn == 1)
+                else if (enabled == 1)
                 {
                     EtwLogger.WriteLog(EtwLogger.Level.Informational, "Smart Standby is already On.");
                     return 0;
@@ -159,12 +159,12 @@ namespace SsPromoter
             {
                 EtwLogger.WriteLog(EtwLogger.Level.Informational, "Launching a toast for {0}...", toastGuid);
 
-                MessageDispatcher md = new MessageDispatcher();
+                MessageDispatcher dispatcher = new MessageDispatcher();
                 // Blocking on Result keeps Main synchronous; the dispatcher uses
                 // ConfigureAwait(false) so continuations do not need this thread.
-                var rtn = md.SendToastMessageAsync(toastGuid, assocAppPfn);
-                EtwLogger.WriteLog(EtwLogger.Level.Informational, "The toast was {0} queued.", rtn.Result? "successfully" : "NOT");
-                return rtn.Result;
+                var queued = dispatcher.SendToastMessageAsync(toastGuid, assocAppPfn);
+                EtwLogger.WriteLog(EtwLogger.Level.Informational, "The toast was {0} queued.", queued.Result? "successfully" : "NOT");
+                return queued.Result;
             }
             catch(Exception ex)
             {
