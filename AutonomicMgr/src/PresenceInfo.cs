@@ -112,12 +112,10 @@ namespace AutonomicMgr
         /// </summary>
         public void ApplyAdjustmentByAutoWake()
         {
-            int lifetime = Constants.PresenceInfoLifetime;
-
             IEnumerable<DateTimeOffset> affectedEventTimes = AutoWakeXml
                 .ReadFromXml()
                 .Where(a => a.AffectsPresence &&
-                            DateTime.Today.AddDays(-1 * lifetime) < a.EventTime.UtcDateTime)
+                            DateTime.Today.AddDays(-1 * Constants.PresenceInfoLifetime) < a.EventTime.UtcDateTime)
                 .Select(a => a.EventTime);
             if (!affectedEventTimes.Any())
             {
@@ -139,13 +137,12 @@ namespace AutonomicMgr
                     .ToList()
                     .ForEach(i =>
                         {
-                            string original = string.Format(
+                            string original =
                                 $"Fixing affected autowake... {affectedTime.ToString("yyyy-MM-dd (ddd) HH:mm:ss", CultureInfo.InvariantCulture)}, " +
-                                $"Confidence: {i.Confidence}");
+                                $"Confidence: {i.Confidence}";
                             i.Confidence = IncrementConfidence(i.Confidence);
-                            string modification = string.Format($" -> {i.Confidence}");
                             modified = true;
-                            Logging.Write(EventLogger.Net.EtwLogger.Level.Informational, original + modification);
+                            Logging.Write(EventLogger.Net.EtwLogger.Level.Informational, original + $" -> {i.Confidence}");
                         });
             };
 
@@ -196,7 +193,7 @@ namespace AutonomicMgr
                 DateTime day = TimeTools.GetBaseTime(DateTime.Now);
                 Console.WriteLine(
                     $"  Predicted user presence [*= User AWAY with confidence level {confidenceToShow}%" +
-                    $"{ (confidenceToShow == 100 ? "" : string.Format($" or greater confidence")) }]\r\n" +
+                    $"{ (confidenceToShow == 100 ? "" : " or greater confidence") }]\r\n" +
 $@"            
        0   1   2   3   4   5   6   7   8   9   10  11  12  13  14  15  16  17  18  19  20  21  22  23  24
        +---+---+---+---+---+---+---+---+---+---+---+---+---+---+---+---+---+---+---+---+---+---+---+---+");

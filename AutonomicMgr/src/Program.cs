@@ -133,7 +133,7 @@ namespace AutonomicMgr
                                 string message = "Active Hours saved to registry: ";
                                 foreach (var activeHour in activeHours)
                                 {
-                                    message += String.Format($"<{activeHour}> ");
+                                    message += $"<{activeHour}> ";
                                 }
                                 Logging.Write(EtwLogger.Level.Informational, message);
 
