@@ -136,9 +136,9 @@ namespace AutonomicMgr
             {
                 // The name is cut after the date to build a pattern for every trace of that same
                 // day; the descending sort puts the newest one first.
-                var nextFile = sleepStudyDir.EnumerateFiles(Regex.Replace(etlFile.Name, @"(user-not-present-trace-\d{4}-[01]\d-[0-3]\d).*\.etl", "$1-*.etl")).OrderByDescending(f => f.Name).FirstOrDefault();
+                var newestOfDate = sleepStudyDir.EnumerateFiles(Regex.Replace(etlFile.Name, @"(user-not-present-trace-\d{4}-[01]\d-[0-3]\d).*\.etl", "$1-*.etl")).OrderByDescending(f => f.Name).FirstOrDefault();
                 // Examination if there is no file more newly saved on the same date.
-                if (etlFile.Name == nextFile.Name)
+                if (etlFile.Name == newestOfDate.Name)
                     yield return etlFile;
             }
         }

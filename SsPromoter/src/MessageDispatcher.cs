@@ -62,7 +62,7 @@ namespace SsPromoter
         /// Every failure path, including timeout and malformed XML, is logged and reported as false
         /// rather than thrown.
         /// </summary>
-        private async Task<bool> DispatchMessageAsync(ContractRequest contractXml)
+        private async Task<bool> DispatchMessageAsync(ContractRequest contractRequest)
         {
             try
             {
@@ -72,15 +72,15 @@ namespace SsPromoter
                 // below is not tied to it.
                 using (var ctsRequestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
                 {
-                    var taskInfo = await requestAgent.MakeRequestAsync(contractXml, null, ctsRequestTimeout.Token).ConfigureAwait(false);
+                    var taskInfo = await requestAgent.MakeRequestAsync(contractRequest, null, ctsRequestTimeout.Token).ConfigureAwait(false);
 
                     // An empty TaskId means the broker did not accept the request, so no response
                     // is awaited.
                     if ((taskInfo != null) && (taskInfo.TaskId != Guid.Empty))
                     {
                         BrokerResponse response = await (taskInfo.ResponseRetreivalTask).ConfigureAwait(false);
-                        var elem = response?.Task.ContractResponse;
-                        if (response != null && elem != null)
+                        var contractResponse = response?.Task.ContractResponse;
+                        if (response != null && contractResponse != null)
                         {
                             EtwLogger.WriteLog(EtwLogger.Level.Verbose, response.Task.ContractResponse.Response.Data);
 
